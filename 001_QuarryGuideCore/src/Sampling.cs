@@ -72,10 +72,10 @@ public static class GuideOverlay
             if (!undercuts) continue;
 
             // Deferred outranks keep; a kept cell with no recorded support defaults to 6, giving
-            // Keep, not Footing.
+            // Keep, not Collect.
             var role = plan.Deferred.Contains(position) ? OverlayRole.Deferred
-                : !plan.Keep.Contains(position) ? OverlayRole.Target
-                : advice.Supports.GetValueOrDefault(position, 6) == 0 ? OverlayRole.Footing : OverlayRole.Keep;
+                : !plan.Keep.Contains(position) ? OverlayRole.Mine
+                : advice.Supports.GetValueOrDefault(position, 6) == 0 ? OverlayRole.Collect : OverlayRole.Keep;
             // Footing risk outranks the recommendation: a risky recommended target gets 85, not
             // 145.
             var alpha = role == OverlayRole.Deferred ? 45
