@@ -33,8 +33,8 @@ public sealed class GuideSettings
     {
         SizeIndex = QuarrySizes.ValidIndex(SizeIndex);
         if (!GetSize().IsValid) SetSize(QuarrySizes.Presets[SizeIndex]);
-        if (!Enum.IsDefined(Method)) Method = QuarryMethod.StaircaseInward;
-        if (!Enum.IsDefined(Access)) Access = AccessPolicy.Enter;
+        if (!Enum.IsDefined(Method)) Method = QuarryMethod.Automatic;
+        if (!Enum.IsDefined(Access)) Access = AccessPolicy.Connected;
     }
 }
 

@@ -53,18 +53,18 @@ internal sealed class NativeWorld
         for (int f = 0; f < Cell.Directions.Length; f++) if (blocks.IsSideSolid(position.X, position.InternalY, position.Z, Faces[f])) sides |= 1 << f;
         if (!materials.TryGetValue(block.Id, out Material material)) materials[block.Id] = material = Classify(block);
         // Fluid or any non-solid face overrides the cached class, so only full solid cubes keep
-        // Mineable or Unstable.
-        if (fluid.Id != 0 || sides != 63) material = Material.Solid;
+        // Rock or Loose.
+        if (fluid.Id != 0 || sides != 63) material = Material.Obstacle;
         return samples[cell] = new Sample(material, sides, block.Code?.ToString());
     }
 
     internal static Material Classify(Block block)
     {
-        if (block.Code?.Domain != "game" || block.EntityClass != null) return Material.Solid;
+        if (block.Code?.Domain != "game" || block.EntityClass != null) return Material.Obstacle;
         string path = block.Code.Path;
-        if (path.StartsWith("rock-", StringComparison.Ordinal) && block.HasBehavior<BlockBehaviorBreakIfFloating>()) return Material.Mineable;
+        if (path.StartsWith("rock-", StringComparison.Ordinal) && block.HasBehavior<BlockBehaviorBreakIfFloating>()) return Material.Rock;
         return path.StartsWith("soil-", StringComparison.Ordinal) && block.BlockMaterial == EnumBlockMaterial.Soil
-            || path.StartsWith("gravel-", StringComparison.Ordinal) && block.BlockMaterial == EnumBlockMaterial.Gravel ? Material.Unstable : Material.Solid;
+            || path.StartsWith("gravel-", StringComparison.Ordinal) && block.BlockMaterial == EnumBlockMaterial.Gravel ? Material.Loose : Material.Obstacle;
     }
     /// <summary>
     /// Unloaded cells store no block, so their name is empty.
@@ -74,10 +74,10 @@ internal sealed class NativeWorld
     public bool CanMine(Cell p)
     {
         Material type = Read(p).Material;
-        if (type != Material.Mineable && type != Material.Unstable) return false;
+        if (type != Material.Rock && type != Material.Loose) return false;
         ItemSlot slot = capi.World.Player.InventoryManager.ActiveHotbarSlot;
         CollectibleObject active = slot?.Itemstack?.Collectible;
-        return (type == Material.Unstable || active?.GetTool(slot) == EnumTool.Pickaxe)
+        return (type == Material.Loose || active?.GetTool(slot) == EnumTool.Pickaxe)
             && (active?.GetToolTier(slot) ?? 0) >= blocks[p].RequiredMiningTier;
     }
     public Vec3d Eye

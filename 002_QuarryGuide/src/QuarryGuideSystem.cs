@@ -100,7 +100,7 @@ public sealed class QuarryGuideSystem : ModSystem
         var selection = SelectionFrame(selected);
         if(selection is null) { api.ShowChatMessage(L("aim")); return; }
         var sample = new NativeWorld(api, 0).Read(selection.Value.Origin);
-        if(sample.Material != Material.Stone || sample.Resource is null) { api.ShowChatMessage(L("aim")); return; }
+        if(sample.Material != Material.Rock || sample.Resource is null) { api.ShowChatMessage(L("aim")); return; }
         BeginQuarryAt(selection.Value, sample.Resource);
     }
     private void BeginQuarryAt(Frame frame, string resource)
@@ -201,11 +201,11 @@ public sealed class QuarryGuideSystem : ModSystem
             // yet, so the previous plan stays in use.
             if(sample.Material == Material.Unknown) { api.ShowChatMessage(L("unloaded")); return false; }
             snapshot[cell] = sample;
-            if(sample.Material == Material.Stone && sample.Resource is { } code && !resources.ContainsKey(code))
+            if(sample.Material == Material.Rock && sample.Resource is { } code && !resources.ContainsKey(code))
                 resources[code] = new(code, world.Name(cell));
-            // An entry point is a diggable block the player can see, or an Entrance block lying on
+            // An entry point is a diggable block the player can see, or an air cell lying on
             // the entrance face plane (local Z of 0).
-            if((sample.CanExcavate(choices) && world.Visible(cell)) || sample.Material == Material.Entrance && requested.Entrance.Local(cell).Z == 0)
+            if((sample.CanExcavate(choices) && world.Visible(cell)) || sample.Material == Material.Air && requested.Entrance.Local(cell).Z == 0)
                 entrances.Add(cell);
             // Neighbours are snapshotted too because the planner also inspects cells just outside
             // the area. TryAdd leaves an area cell's own sample in place.
@@ -214,7 +214,7 @@ public sealed class QuarryGuideSystem : ModSystem
         var player = api.World.Player.Entity;
         // Floor rather than truncate, so negative coordinates map to the correct cell.
         var playerCell = new Cell((int)Math.Floor(player.Pos.X), (int)Math.Floor(player.Pos.Y), (int)Math.Floor(player.Pos.Z));
-        if(requested.Cells.Contains(playerCell) && snapshot[playerCell].Material == Material.Entrance) entrances.Add(playerCell);
+        if(requested.Cells.Contains(playerCell) && snapshot[playerCell].Material == Material.Air) entrances.Add(playerCell);
         if(!resources.ContainsKey(resource))
             resources[resource] = this.resources.FirstOrDefault(r => r.Code == resource) ?? new(resource, resource);
         // Take the keep set before CancelPlanning runs. It is carried over only when preserving
@@ -256,7 +256,7 @@ public sealed class QuarryGuideSystem : ModSystem
             target = pendingTarget; pendingTarget = null; resources = pendingResources; dimension = pendingDimension;
             plan = newPlan; lastRecommended = null;
             if(active) api.ShowChatMessage(L("started-target", TargetName(), plan.Keep.Count, plan.MiningCount));
-            if(active && plan.Options.Access == AccessPolicy.ManualOnly)
+            if(active && plan.Options.Access == AccessPolicy.Manual)
                 api.ShowChatMessage(L("manual-estimate", plan.UnreachableCuts));
         }
         if(active) Update();
@@ -295,8 +295,8 @@ public sealed class QuarryGuideSystem : ModSystem
             cells.Add(item.Position);
             colors.Add(item.Role switch
             {
-                OverlayRole.Conflict or OverlayRole.Handhold => ColorUtil.ColorFromRgba(77, 176, 223, item.Alpha),
-                OverlayRole.Recommended => ColorUtil.ColorFromRgba(83, 224, 137, item.Alpha),
+                OverlayRole.Keep or OverlayRole.Deferred => ColorUtil.ColorFromRgba(77, 176, 223, item.Alpha),
+                OverlayRole.Collect => ColorUtil.ColorFromRgba(83, 224, 137, item.Alpha),
                 _ => ColorUtil.ColorFromRgba(255, 175, 57, item.Alpha)
             });
         }
@@ -317,7 +317,7 @@ public sealed class QuarryGuideSystem : ModSystem
         }
         if(best is null && advice.Actions.Count > 0 && !advice.Actions.Any(a => world.CanMine(a.Position)))
             recommendation = L("pickaxe");
-        string resource = L(plan.Options.Access == AccessPolicy.ManualOnly ? "status-resource-manual" : "status-resource",
+        string resource = L(plan.Options.Access == AccessPolicy.Manual ? "status-resource-manual" : "status-resource",
             TargetName(), advice.Supports.Count, reserve);
         Show(resource + "\n" + recommendation + "\n" + L("area-status", area.Cells.Count, 16000));
     }
