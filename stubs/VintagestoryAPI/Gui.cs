@@ -118,6 +118,8 @@ public class GuiElementTextButton : GuiElement
 {
     public bool Enabled = true;
     public ActionConsumable OnClick;
+    /// <summary>A player's click: only an enabled button answers.</summary>
+    public bool Click() => Enabled && OnClick();
 }
 
 public class GuiElementSwitch : GuiElement
@@ -125,6 +127,8 @@ public class GuiElementSwitch : GuiElement
     public bool On;
     public Action<bool> OnToggled;
     public void SetValue(bool on) => On = on;
+    /// <summary>A player's click that sets the switch.</summary>
+    public void Toggle(bool on) { On = on; OnToggled?.Invoke(on); }
 }
 
 public class GuiElementDropDown : GuiElement
@@ -133,6 +137,17 @@ public class GuiElementDropDown : GuiElement
     public int SelectedIndex;
     public double Scale = 1;
     public SelectionChangedDelegate OnSelectionChanged;
+
+    /// <summary>A player's choice, by value or by the name shown; false where neither is listed.</summary>
+    public bool Select(string choice)
+    {
+        int index = Array.IndexOf(Values, choice);
+        if (index < 0) index = Array.IndexOf(Names, choice);
+        if (index < 0) return false;
+        SelectedIndex = index;
+        OnSelectionChanged?.Invoke(Values[index], true);
+        return true;
+    }
 }
 
 public class GuiComposer : IDisposable

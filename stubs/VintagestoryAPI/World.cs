@@ -68,6 +68,8 @@ namespace Vintagestory.API.Client
             Soil = Register(new() { Code = new("game:soil-medium-none"), BlockMaterial = EnumBlockMaterial.Soil, Name = "Medium fertility soil" }, true);
             Chest = Register(new() { Code = new("game:chest-east"), EntityClass = "GenericTypedContainer", BlockMaterial = EnumBlockMaterial.Wood, Name = "Chest" }, false);
             Player.Entity.Pos = new EntityPos { X = 512.5, Y = Surface + 1, Z = 512.5 };
+            // The game's default: blocks such as gravel fall, cave-ins stay off.
+            Config.SetBool("allowFallingBlocks", true);
         }
 
         private static Block Rock(string kind, string name)
