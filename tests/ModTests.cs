@@ -49,13 +49,18 @@ internal sealed class Game : IDisposable
     public void Aim(int x, int y, int z, string face = "up") =>
         Api.World.Player.CurrentBlockSelection = new() { Position = new(x, y, z), Face = BlockFacing.FromCode(face) };
     public void Tick(int count = 1) { while (count-- > 0) Api.Event.Tick(); }
+    /// <summary>Ticks until a requested plan is taken over, as the game's ticks go on.</summary>
+    public void Settle()
+    {
+        for (int ticks = 0; ticks < 40 && (ticks == 0 || Regex.IsMatch(Hud ?? "", Like("calculating-area"))); ticks++) Tick();
+    }
 
     /// <summary>Starts a quarry at the rock under the player's feet and lets it plan.</summary>
     public Game Planned()
     {
         Aim(512, 100, 512);
         Type(".quarryguide new");
-        Tick(2);
+        Settle();
         Assert.Matches(Like("started-target"), Chat);
         return this;
     }
@@ -93,7 +98,7 @@ public class PlayerTests
         game.Aim(512, 100, 512);
         game.Key();
         Assert.Equal(Game.L("calculating-area", 196), game.Hud);
-        game.Tick(2);
+        game.Settle();
         Assert.Matches(Game.Like("started-target"), game.Chat);
         Assert.Contains("Granite", game.Chat);
         Assert.Equal(Game.L("area-status", 196, 16000), game.HudLines[2]);
@@ -102,5 +107,158 @@ public class PlayerTests
         Assert.Equal(Game.L("footing"), game.HudLines[1]);
         Assert.Contains(ColorUtil.ColorFromRgba(255, 175, 57, 145), game.Colors);
         Assert.Contains(game.Colors, c => c == ColorUtil.ColorFromRgba(77, 176, 223, 65));
+    }
+
+    [Fact]
+    public void GuidanceFollowsMinedBlocksAndAsksForAPickaxe()
+    {
+        using var game = new Game();
+        game.Api.World.Player.Entity.Pos.X = game.Api.World.Player.Entity.Pos.Z = 520.5;
+        game.Aim(520, 100, 520);
+        game.Type(".quarryguide new");
+        game.Settle();
+        game.Api.World.Player.CurrentBlockSelection = null;
+        game.Tick();
+        Assert.Equal(Game.L("pickaxe"), game.HudLines[1]);
+        game.Api.World.Player.InventoryManager.ActiveHotbarSlot.Itemstack = new(game.Api.World.Pickaxe);
+        game.Tick();
+        Assert.Matches(Game.Like("mine"), game.HudLines[1]);
+        var (cells, colors) = game.Api.World.Highlights.Values.Single();
+        var recommended = cells[colors.IndexOf(ColorUtil.ColorFromRgba(255, 175, 57, 145))];
+        game.Api.World.SetBlock(game.Api.World.Air, recommended);
+        game.Tick();
+        (cells, colors) = game.Api.World.Highlights.Values.Single();
+        Assert.DoesNotContain(recommended, cells);
+        Assert.Contains(ColorUtil.ColorFromRgba(255, 175, 57, 145), colors);
+    }
+
+    [Fact]
+    public void ExtendAtTheAimedFaceRefusesBadAimsAndUndoRestoresTheArea()
+    {
+        using var game = new Game().Planned();
+        game.Api.World.Player.CurrentBlockSelection = null;
+        Assert.Equal(Game.L("extend-aim"), game.Key());
+        game.Aim(530, 100, 530);
+        Assert.Equal(Game.L("extend-disconnected"), game.Key());
+        game.Aim(512, 101, 512, "down");
+        Assert.Equal(Game.L("extend-entrance"), game.Type(".quarryguide extend"));
+        game.Aim(516, 99, 512, "east");
+        game.Key();
+        game.Settle();
+        Assert.Equal(Game.L("area-status", 252, 16000), game.HudLines[2]);
+        // A refused undo keeps its history.
+        game.Api.World.Config.SetString("caveIns", "on");
+        Assert.Equal(Game.L("caveins"), game.Type(".quarryguide undo"));
+        game.Api.World.Config.SetString("caveIns", "off");
+        game.Type(".quarryguide undo");
+        game.Settle();
+        Assert.Equal(Game.L("area-status", 196, 16000), game.HudLines[2]);
+    }
+
+    [Fact]
+    public void ToggleHidesAndShowsTheGuideAndStopHidesIt()
+    {
+        using var game = new Game().Planned();
+        game.Key(shift: true);
+        Assert.Equal((null, 0), (game.Hud, game.Colors.Count));
+        game.Key(shift: true);
+        Assert.NotNull(game.Hud);
+        Assert.NotEmpty(game.Colors);
+        game.Type(".quarryguide stop");
+        Assert.Equal((null, 0), (game.Hud, game.Colors.Count));
+    }
+
+    [Fact]
+    public void AnotherDimensionCaveInsAndUnloadedCellsAreRefused()
+    {
+        using var game = new Game();
+        game.Aim(512, 100, 512);
+        game.Api.World.Player.Entity.Pos.Dimension = 1;
+        Assert.Equal(Game.L("dimension"), game.Type(".quarryguide new"));
+        game.Api.World.Player.Entity.Pos.Dimension = 0;
+        game.Api.World.Config.SetString("caveIns", "on");
+        Assert.Equal(Game.L("caveins"), game.Type(".quarryguide new"));
+        game.Api.World.Config.SetString("caveIns", "off");
+        game.Aim(482, 100, 512);
+        Assert.Equal(Game.L("unloaded"), game.Type(".quarryguide new"));
+        // A guide that is running stops when the player leaves the dimension.
+        game.Planned().Api.World.Player.Entity.Pos.Dimension = 1;
+        game.Tick();
+        Assert.Null(game.Hud);
+    }
+
+    [Fact]
+    public void LeavingTheWorldClearsTheGuideAndIgnoresCommands()
+    {
+        using var game = new Game().Planned();
+        game.Api.Event.TriggerLeaveWorld();
+        Assert.Equal((null, 0), (game.Hud, game.Colors.Count));
+        var shown = game.Api.ChatLines.Count;
+        game.Type(".quarryguide new");
+        Assert.Equal(shown, game.Api.ChatLines.Count);
+    }
+}
+
+public class OptionsDialogTests
+{
+    private static GuiComposer Open(Game game)
+    {
+        game.Key(alt: true);
+        return game.Dialog ?? throw new InvalidOperationException("The options dialog did not open.");
+    }
+
+    [Fact]
+    public void ApplySavesTheSettingsAndReplansTheArea()
+    {
+        using var game = new Game().Planned();
+        var dialog = Open(game);
+        Assert.True(dialog.GetDropDown("width").Select("9"));
+        Assert.True(dialog.GetDropDown("method").Select("Benches"));
+        Assert.True(dialog.GetDropDown("access").Select("Manual"));
+        Assert.Equal(Game.L("access-hint-Manual"), dialog.GetDynamicText("access-hint").Text);
+        dialog.GetSwitch("boundary").Toggle(false);
+        dialog.GetButton("apply").Click();
+        game.Api.Event.RunMainThreadTasks();
+        Assert.Null(game.Dialog);
+        Assert.Equal((9, QuarryMethod.Benches, AccessPolicy.Manual, false), (game.Saved.Width, game.Saved.Method, game.Saved.Access, game.Saved.ShowBoundary));
+        Assert.Equal(Game.L("calculating-area", 196), game.Hud);
+        game.Settle();
+        Assert.Matches(Game.Like("manual-estimate"), game.Chat);
+        Assert.Matches(Game.Like("status-resource-manual"), game.HudLines[0]);
+    }
+
+    [Fact]
+    public void CancelClosesWithNothingChanged()
+    {
+        using var game = new Game().Planned();
+        var (hud, saved) = (game.Hud, File.ReadAllText(Path.Combine(game.Folder, "ModConfig", "quarryguide.json")));
+        var dialog = Open(game);
+        dialog.GetDropDown("depth").Select("12");
+        dialog.GetButton("cancel").Click();
+        game.Api.Event.RunMainThreadTasks();
+        Assert.Null(game.Dialog);
+        Assert.Equal((saved, hud), (File.ReadAllText(Path.Combine(game.Folder, "ModConfig", "quarryguide.json")), game.Hud));
+    }
+
+    [Fact]
+    public void NewQuarryStartsAtTheBlockAimedAtOpeningAndUndoTakesBackAnExtension()
+    {
+        using var game = new Game().Planned();
+        Assert.False(Open(game).GetButton("undo").Enabled);
+        game.Key(alt: true);
+        game.Aim(516, 99, 512, "east");
+        game.Key();
+        game.Settle();
+        Open(game).GetButton("undo").Click();
+        game.Api.Event.RunMainThreadTasks();
+        game.Settle();
+        Assert.Equal(Game.L("area-status", 196, 16000), game.HudLines[2]);
+        game.Aim(514, 100, 514);
+        var dialog = Open(game);
+        game.Aim(512, 100, 512);
+        dialog.GetButton("restart").Click();
+        game.Api.Event.RunMainThreadTasks();
+        game.Settle();
+        Assert.Contains(new BlockPos(517, 100, 514), game.Api.World.Highlights.Values.Single().Blocks);
     }
 }
