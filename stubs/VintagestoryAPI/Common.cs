@@ -117,14 +117,11 @@ namespace Vintagestory.API.Common
 
     public class Logger
     {
-        public readonly List<string> Lines = [];
         public void Warning(string format, params object[] args) => Log("Warning", format, args);
         public void Error(string format, params object[] args) => Log("Error", format, args);
         private void Log(string level, string format, object[] args)
         {
-            var line = $"[{level}] {string.Format(format, args)}";
-            Lines.Add(line);
-            Console.Error.WriteLine(line);
+            Console.Error.WriteLine($"[{level}] {string.Format(format, args)}");
         }
     }
 

@@ -156,7 +156,7 @@ public class GuiComposer : IDisposable
     private readonly Stack<ElementBounds> parents = new();
     public readonly List<GuiElement> Elements = [];
     public string DialogName;
-    public bool Composed, Disposed;
+    public bool Disposed;
     public ElementBounds Bounds;
 
     private GuiComposer(ICoreClientAPI api) { this.api = api; }
@@ -164,7 +164,7 @@ public class GuiComposer : IDisposable
 
     public GuiComposer Clear(ElementBounds bounds)
     {
-        Elements.Clear(); parents.Clear(); Composed = false;
+        Elements.Clear(); parents.Clear();
         Bounds = bounds;
         parents.Push(bounds);
         return this;
@@ -211,7 +211,6 @@ public class GuiComposer : IDisposable
     public GuiComposer Compose(bool focusFirstElement = true)
     {
         Bounds.CalcWorldBounds(api.Render.FrameWidth, api.Render.FrameHeight);
-        Composed = true;
         return this;
     }
 

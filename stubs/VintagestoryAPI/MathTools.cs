@@ -45,7 +45,6 @@ public class BlockFacing
     public static BlockFacing FromNormal(Vec3i normal) =>
         ALLFACES.FirstOrDefault(f => f.Normali.X == normal.X && f.Normali.Y == normal.Y && f.Normali.Z == normal.Z);
     public static BlockFacing FromCode(string code) => ALLFACES.FirstOrDefault(f => f.Code == code?.ToLowerInvariant());
-    public BlockFacing Opposite => ALLFACES[Index < 4 ? (Index + 2) % 4 : 9 - Index];
 }
 
 public class Cuboidf
@@ -58,7 +57,6 @@ public static class ColorUtil
 {
     /// <summary>Packs the channels red in the lowest byte, alpha in the highest.</summary>
     public static int ColorFromRgba(int r, int g, int b, int a) => r | g << 8 | b << 16 | a << 24;
-    public static int[] ToRGBAVec(int color) => [color & 255, color >> 8 & 255, color >> 16 & 255, color >> 24 & 255];
 }
 
 public static class Mat4f
