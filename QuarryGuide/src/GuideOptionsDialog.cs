@@ -10,7 +10,7 @@ public sealed class GuideSettings
     public int Width { get; set; }
     public int Height { get; set; }
     public int Depth { get; set; }
-    public int SizeIndex { get; set; } = 1;
+    public int SizeIndex { get; set; } = QuarrySizes.DefaultIndex;
     public QuarrySize GetSize() => new(Width, Height, Depth);
     public QuarryMethod Method { get; set; }
     public AccessPolicy Access { get; set; }
@@ -114,10 +114,10 @@ internal sealed class GuideOptionsDialog : GuiDialog
             .AddStaticText(L(horizontalSurface ? "options-length" : "options-height"), Font(14), B(200, 31, 180))
             .AddStaticText(L("options-depth"), Font(14), B(400, 31, 180));
         // The odd values 3, 5, …, 21.
-        var widths = Enumerable.Range(1, 10).Select(n => n * 2 + 1).ToArray();
+        var widths = Enumerable.Range(1, QuarrySizes.MaxRadius).Select(n => n * 2 + 1).ToArray();
         Numbers("width", widths, draft.Width, 0, value => draft.Width = value);
         Numbers("height", widths, draft.Height, 200, value => draft.Height = value);
-        Numbers("depth", Enumerable.Range(1, 12).ToArray(), draft.Depth, 400, value => draft.Depth = value);
+        Numbers("depth", Enumerable.Range(1, QuarrySizes.MaxDepth).ToArray(), draft.Depth, 400, value => draft.Depth = value);
         SingleComposer.AddStaticText(L("options-target"), Font(14), B(0, 105, 164))
             .AddStaticText(L("options-method"), Font(14), B(0, 147, 164))
             .AddStaticText(L("options-access"), Font(14), B(0, 189, 164));

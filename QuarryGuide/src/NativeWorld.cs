@@ -38,7 +38,7 @@ internal sealed class NativeWorld
     {
         if (samples.TryGetValue(cell, out Sample read)) return read;
         // Stop caching once the sample budget is spent.
-        if (samples.Count >= 114048) return new Sample(Material.Unknown, 63, null);
+        if (samples.Count >= QuarrySizes.MaxWorldSamples) return new Sample(Material.Unknown, 63, null);
         BlockPos position = Position(cell);
         IBlockAccessor blocks = capi.World.BlockAccessor;
         // An invalid or unloaded position is cached as Unknown with all six side bits set, so it

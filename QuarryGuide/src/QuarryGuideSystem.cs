@@ -129,7 +129,7 @@ public sealed class QuarryGuideSystem : ModSystem
             }
         }
         catch(InvalidOperationException e) when(e.Message is "limit" or "disconnected" or "entrance")
-        { api.ShowChatMessage(L("extend-" + e.Message, 16000)); return; }
+        { api.ShowChatMessage(L("extend-" + e.Message, QuarrySizes.MaxAreaCells)); return; }
         // Extending while a plan is running keeps the resource from that pending request.
         Request(extended, pendingTarget ?? target, extension: true, preserve: true);
     }
@@ -319,7 +319,7 @@ public sealed class QuarryGuideSystem : ModSystem
             recommendation = L("pickaxe");
         string resource = L(plan.Options.Access == AccessPolicy.Manual ? "status-resource-manual" : "status-resource",
             TargetName(), advice.Supports.Count, reserve);
-        Show(resource + "\n" + recommendation + "\n" + L("area-status", area.Cells.Count, 16000));
+        Show(resource + "\n" + recommendation + "\n" + L("area-status", area.Cells.Count, QuarrySizes.MaxAreaCells));
     }
     private void SetBoundary(QuarryArea current)
     {

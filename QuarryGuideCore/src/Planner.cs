@@ -158,7 +158,7 @@ public sealed class QuarryArea
         result.UnionWith(added);
         // Adding only existing cells returns this instance and records no new section.
         if (result.Count == Cells.Count) return this;
-        if (result.Count > 16000) throw new InvalidOperationException("limit");
+        if (result.Count > QuarrySizes.MaxAreaCells) throw new InvalidOperationException("limit");
         return new QuarryArea([.. Sections, new QuarrySection(frame, size)], result);
     }
 }

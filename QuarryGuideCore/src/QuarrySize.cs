@@ -14,9 +14,9 @@ public readonly record struct QuarrySize(int Width, int Height, int Depth)
     /// <summary>
     /// Odd sides keep a center cell; the largest valid size is 21 x 21 x 12.
     /// </summary>
-    public bool IsValid => Width is >= 3 and <= 21 && Width % 2 == 1 &&
-                            Height is >= 3 and <= 21 && Height % 2 == 1 &&
-                            Depth is >= 1 and <= 12;
+    public bool IsValid => Width is >= 3 and <= QuarrySizes.MaxWidth && Width % 2 == 1 &&
+                            Height is >= 3 and <= QuarrySizes.MaxWidth && Height % 2 == 1 &&
+                            Depth is >= 1 and <= QuarrySizes.MaxDepth;
 
     public override string ToString() => $"{Width} x {Height} x {Depth}";
 }
