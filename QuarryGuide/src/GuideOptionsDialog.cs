@@ -121,14 +121,13 @@ internal sealed class GuideOptionsDialog : GuiDialog
         SingleComposer.AddStaticText(L("options-target"), Font(14), B(0, 105, 164))
             .AddStaticText(L("options-method"), Font(14), B(0, 147, 164))
             .AddStaticText(L("options-access"), Font(14), B(0, 189, 164));
-        var resourceChoices = resources;
         // Matches only a non-null list with at least one entry. Null or empty shows the hint text
         // instead.
-        if (resourceChoices is [_, ..])
+        if (resources is [_, ..])
         {
-            var codes = resourceChoices.Select(r => r.Code).ToArray();
+            var codes = resources.Select(r => r.Code).ToArray();
             // An unknown or null target shows the first entry.
-            Drop("target", codes, resourceChoices.Select(r => Fit(r.Label, 342)).ToArray(), Math.Max(0,
+            Drop("target", codes, resources.Select(r => Fit(r.Label, 342)).ToArray(), Math.Max(0,
                     Array.IndexOf(codes, chosenTarget)), B(200, 100, 380), value => chosenTarget = value);
         }
         else
@@ -241,8 +240,7 @@ internal sealed class GuideOptionsDialog : GuiDialog
                 // Only the selecting event applies a value, and never after disposal.
                 if (!disposed && on) guard(() => changed(value));
             }, bounds, Font(14), key);
-        var control = SingleComposer.GetDropDown(key);
-        control.Scale = scale;
+        SingleComposer.GetDropDown(key).Scale = scale;
     }
 
     private void Later(Action action)

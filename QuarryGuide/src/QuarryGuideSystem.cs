@@ -36,7 +36,7 @@ public sealed class QuarryGuideSystem : ModSystem
     public override void StartClientSide(ICoreClientAPI client)
     {
         api = client;
-        try { settings = ((ICoreAPICommon)client).LoadModConfig<GuideSettings>("quarryguide.json") ?? new(); }
+        try { settings = client.LoadModConfig<GuideSettings>("quarryguide.json") ?? new(); }
         catch (Exception e) { client.Logger.Warning("[Quarry Guide] Settings: {0}", e.Message); }
         settings.Normalize();
         client.Input.RegisterHotKey(Hotkeys[0], L("extend-key"), GlKeys.F9, HotkeyType.GUIOrOtherControls);
@@ -152,7 +152,7 @@ public sealed class QuarryGuideSystem : ModSystem
     }
     private void SaveSettings()
     {
-        try { ((ICoreAPICommon)api).StoreModConfig(settings, "quarryguide.json"); }
+        try { api.StoreModConfig(settings, "quarryguide.json"); }
         catch(Exception e) { api.Logger.Warning("[Quarry Guide] Save settings: {0}", e.Message); api.ShowChatMessage(L("options-save-failed")); }
     }
     private void OpenOptions()
