@@ -45,16 +45,16 @@ public static class Planner
         if (preserve is not null)
             deferred.UnionWith(preserve.Where(p => targets.Contains(p) && Cell.Directions.Any(d => !nodes.Contains(p + d) && Read(p + d).SolidToward(d * -1))));
         nodes.ExceptWith(deferred);
-        // Load holds targets whose every solid neighbour face belongs to a diggable cell.
-        var load = targets.Where(p => !deferred.Contains(p) && Cell.Directions.All(d => nodes.Contains(p + d) || !Read(p + d).SolidToward(d * -1))).ToHashSet();
+        // Eligible holds targets whose every solid neighbour face belongs to a diggable cell.
+        var eligible = targets.Where(p => !deferred.Contains(p) && Cell.Directions.All(d => nodes.Contains(p + d) || !Read(p + d).SolidToward(d * -1))).ToHashSet();
         var roots = entrances.Where(nodes.Contains).ToHashSet();
         // With nothing to dig or no entrance among the nodes, an empty plan still reports the
         // held-back cells.
         if (nodes.Count == 0 || roots.Count == 0)
             return new QuarryPlan(frame, [], [], "waiting", 0) { Options = options, Deferred = deferred, Expected = deferred.ToDictionary(p => p, p => Read(p).Resource) };
-        var seed = nodes.Where(p => Read(p).CanExcavate(options)).ToHashSet();
-        var preserved = preserve is null ? [] : preserve.Where(load.Contains).ToHashSet();
-        var graph = new QuarryGraph(frame, nodes, seed, targets, load, preserved, roots, cancellation);
+        var excavatable = nodes.Where(p => Read(p).CanExcavate(options)).ToHashSet();
+        var preserved = preserve is null ? [] : preserve.Where(eligible.Contains).ToHashSet();
+        var graph = new QuarryGraph(frame, nodes, excavatable, targets, eligible, preserved, roots, cancellation);
         QuarryPlan WithDeferred(QuarryPlan proposal) => proposal with { Deferred = proposal.Deferred.Concat(deferred).ToHashSet() };
         QuarryPlan? best = null;
         foreach (var (method, name, pattern) in Patterns(frame).Where(p => options.Method == QuarryMethod.Automatic || p.Method == options.Method))

@@ -66,10 +66,10 @@ public static class GuideOverlay
         foreach (var position in advice.Remaining)
         {
             // A cell is marked only if some neighbour shows a non-solid face toward it.
-            var undercuts = false;
+            var exposed = false;
             foreach (var direction in Cell.Directions)
-                if (!read(position + direction).SolidToward(direction * -1)) { undercuts = true; break; }
-            if (!undercuts) continue;
+                if (!read(position + direction).SolidToward(direction * -1)) { exposed = true; break; }
+            if (!exposed) continue;
 
             // Deferred outranks keep; a kept cell with no recorded support defaults to 6, giving
             // Keep, not Collect.
