@@ -40,17 +40,17 @@ internal sealed class NativeWorld
         // Stop caching once the sample budget is spent.
         if (samples.Count >= QuarrySizes.MaxWorldSamples) return new Sample(Material.Unknown, 63, null);
         BlockPos position = Position(cell);
-        IBlockAccessor blocks = capi.World.BlockAccessor;
+        IBlockAccessor accessor = capi.World.BlockAccessor;
         // An invalid or unloaded position is cached as Unknown with all six side bits set, so it
         // blocks like a full solid cube.
-        if (!blocks.IsValidPos(position) || blocks.GetChunkAtBlockPos(position) == null) return samples[cell] = new Sample(Material.Unknown, 63, null);
-        Block block = blocks.GetBlock(position, BlockLayersAccess.SolidBlocks), fluid = blocks.GetBlock(position, BlockLayersAccess.Fluid);
-        this.blocks[cell] = block;
+        if (!accessor.IsValidPos(position) || accessor.GetChunkAtBlockPos(position) == null) return samples[cell] = new Sample(Material.Unknown, 63, null);
+        Block block = accessor.GetBlock(position, BlockLayersAccess.SolidBlocks), fluid = accessor.GetBlock(position, BlockLayersAccess.Fluid);
+        blocks[cell] = block;
         if (block.Id == 0 && fluid.Id == 0) return samples[cell] = Sample.Air;
         // Use Vintagestory's own stairs, trapdoors and partial-face shapes for passable and routing decisions.
         int sides = 0;
         // Bit f is set when face f is solid; 63 means all six faces are solid.
-        for (int f = 0; f < Cell.Directions.Length; f++) if (blocks.IsSideSolid(position.X, position.InternalY, position.Z, Faces[f])) sides |= 1 << f;
+        for (int f = 0; f < Cell.Directions.Length; f++) if (accessor.IsSideSolid(position.X, position.InternalY, position.Z, Faces[f])) sides |= 1 << f;
         if (!materials.TryGetValue(block.Id, out Material material)) materials[block.Id] = material = Classify(block);
         // Fluid or any non-solid face overrides the cached class, so only full solid cubes keep
         // Rock or Loose.
@@ -114,25 +114,25 @@ internal sealed class NativeWorld
         double dx = Math.Clamp(eye.X, p.X, p.X + 1) - eye.X, dy = Math.Clamp(eye.Y, p.Y, p.Y + 1) - eye.Y, dz = Math.Clamp(eye.Z, p.Z, p.Z + 1) - eye.Z;
         if (dx * dx + dy * dy + dz * dz > range * range) return visibility[p] = false;
 
-        foreach (Cell neighbour in Cell.Directions)
+        foreach (Cell direction in Cell.Directions)
         {
             // Skip faces turned away from the eye.
-            double cx = p.X + 0.5 + neighbour.X * 0.5, cy = p.Y + 0.5 + neighbour.Y * 0.5, cz = p.Z + 0.5 + neighbour.Z * 0.5;
-            if ((eye.X - cx) * neighbour.X + (eye.Y - cy) * neighbour.Y + (eye.Z - cz) * neighbour.Z <= 0) continue;
+            double cx = p.X + 0.5 + direction.X * 0.5, cy = p.Y + 0.5 + direction.Y * 0.5, cz = p.Z + 0.5 + direction.Z * 0.5;
+            if ((eye.X - cx) * direction.X + (eye.Y - cy) * direction.Y + (eye.Z - cz) * direction.Z <= 0) continue;
             // An unloaded neighbour is unknown, not a proof of exposure.
-            if (Read(p + neighbour).SolidToward(neighbour * -1)) continue;
+            if (Read(p + direction).SolidToward(direction * -1)) continue;
             foreach (double offset in FaceOffsets)
             {
                 // Samples the face centre and two points 0.32 either side of it. X faces shift
                 // along Y and Z faces along X, while Y faces shift along X and Z together. For the
                 // +X face of cell (0,0,0) the points are (1,0.5,0.5), (1,0.18,0.5) and
                 // (1,0.82,0.5).
-                double tx = cx + (neighbour.X == 0 ? offset : 0), ty = cy + (neighbour.Y == 0 && neighbour.X != 0 ? offset : 0), tz = cz + (neighbour.Z == 0 && neighbour.Y != 0 ? offset : 0);
+                double tx = cx + (direction.X == 0 ? offset : 0), ty = cy + (direction.Y == 0 && direction.X != 0 ? offset : 0), tz = cz + (direction.Z == 0 && direction.Y != 0 ? offset : 0);
                 double fx = tx - eye.X, fy = ty - eye.Y, fz = tz - eye.Z;
                 if (fx * fx + fy * fy + fz * fz > range * range) continue;
                 // Pulls the target 0.002 back inside p so the ray ends within the cell, not on the
                 // shared face.
-                Vec3d target = new(tx - neighbour.X * 0.002, ty - neighbour.Y * 0.002, tz - neighbour.Z * 0.002);
+                Vec3d target = new(tx - direction.X * 0.002, ty - direction.Y * 0.002, tz - direction.Z * 0.002);
                 if (!LoadedRay(eye, target)) continue;
                 BlockSelection block = null;
                 EntitySelection entity = null;

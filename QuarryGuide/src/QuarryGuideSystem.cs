@@ -17,7 +17,7 @@ public sealed class QuarryGuideSystem : ModSystem
     private readonly Stack<QuarryArea> history = [];
     private GuideHud hud; private GuideOptionsDialog optionsDialog; private BoundaryRenderer boundary;
     private GuideSettings settings = new(); private ResourceChoice[] resources = [], pendingResources = [];
-    private long tick; private bool ready, active, failed, pendingExtension; private int dimension, pendingDimension;
+    private long tickListener; private bool ready, active, failed, pendingExtension; private int dimension, pendingDimension;
     private string target, pendingTarget;
     private Task<QuarryPlan> pendingPlan; private CancellationTokenSource pendingCancellation;
     private Cell? lastRecommended;
@@ -73,7 +73,7 @@ public sealed class QuarryGuideSystem : ModSystem
         client.Event.LevelFinalize += OnReady; client.Event.LeaveWorld += OnLeave;
         // The listener runs every 300 ms but does work only while the guide is shown or a plan is
         // pending.
-        tick = client.Event.RegisterGameTickListener(_ => { if(active || pendingPlan != null) Guard(Tick); }, 300);
+        tickListener = client.Event.RegisterGameTickListener(_ => { if(active || pendingPlan != null) Guard(Tick); }, 300);
     }
 
     private void OnReady() { ready = true; failed = false; }
@@ -166,8 +166,8 @@ public sealed class QuarryGuideSystem : ModSystem
         // at when the dialog opened.
         var aimed = api.World.Player.CurrentBlockSelection?.Clone();
         // With neither an aimed face nor an area, the null comparison yields true.
-        bool moveExit = (SelectionFrame(aimed) ?? current?.Entrance)?.Into.Y != 0;
-        optionsDialog = new GuideOptionsDialog(api, settings, current is not null, moveExit, updated =>
+        bool horizontalSurface = (SelectionFrame(aimed) ?? current?.Entrance)?.Into.Y != 0;
+        optionsDialog = new GuideOptionsDialog(api, settings, current is not null, horizontalSurface, updated =>
         {
             settings = updated;
             SaveSettings();
@@ -190,7 +190,7 @@ public sealed class QuarryGuideSystem : ModSystem
     {
         if(!Available()) return false;
         var world = new NativeWorld(api, 0);
-        var choices = settings.GetOptions(resource);
+        var options = settings.GetOptions(resource);
         var snapshot = new Dictionary<Cell, Sample>();
         var resources = new Dictionary<string, ResourceChoice>(StringComparer.Ordinal);
         var entrances = new HashSet<Cell>();
@@ -205,7 +205,7 @@ public sealed class QuarryGuideSystem : ModSystem
                 resources[code] = new(code, world.Name(cell));
             // An entry point is a diggable block the player can see, or an air cell lying on
             // the entrance face plane (local Z of 0).
-            if((sample.CanExcavate(choices) && world.Visible(cell)) || sample.Material == Material.Air && requested.Entrance.Local(cell).Z == 0)
+            if((sample.CanExcavate(options) && world.Visible(cell)) || sample.Material == Material.Air && requested.Entrance.Local(cell).Z == 0)
                 entrances.Add(cell);
             // Neighbours are snapshotted too because the planner also inspects cells just outside
             // the area. TryAdd leaves an area cell's own sample in place.
@@ -230,7 +230,7 @@ public sealed class QuarryGuideSystem : ModSystem
         // The planner runs off the game thread and reads only this snapshot. Cells outside it read
         // as Unknown.
         pendingPlan = Task.Run(() => Planner.Create(requested.Entrance, [.. requested.Cells],
-            p => snapshot.GetValueOrDefault(p, new(Material.Unknown)), entrances, token, choices, pinned), token);
+            p => snapshot.GetValueOrDefault(p, new(Material.Unknown)), entrances, token, options, pinned), token);
         active = true; SetBoundary(requested);
         Show(L("calculating-area", requested.Cells.Count));
         return true;
@@ -365,7 +365,7 @@ public sealed class QuarryGuideSystem : ModSystem
         OnLeave();
         if(api is not null)
         {
-            api.Event.UnregisterGameTickListener(tick);
+            api.Event.UnregisterGameTickListener(tickListener);
             api.Event.LevelFinalize -= OnReady; api.Event.LeaveWorld -= OnLeave;
             // Replace the handlers so no closure over this disposed system runs again.
             foreach(string hotkey in Hotkeys) api.Input.SetHotKeyHandler(hotkey, _ => false);
